@@ -74,7 +74,7 @@ namespace DecorativePet
 
         private void OnDestroy()
         {
-            _harmony?.UnpatchSelf();
+            _harmony?.UnpatchAll(PluginGuid);
             _cachedPets.Clear();
             if (ReferenceEquals(_instance, this)) _instance = null;
         }
