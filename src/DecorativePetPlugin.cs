@@ -1414,7 +1414,7 @@ namespace DecorativePet
                 bool ignore = GetZdoString(zdo, IgnoreEnemiesKey) == "1";
                 __result = (__result ?? GetZdoString(zdo, NameKey)) + "\n"
                     + LocalText("Режим: ", "Mode: ")
-                    + (ignore ? "Allow attacks" : "Ignore enemies");
+                    + (ignore ? LocalText("дозволити атаки", "Allow attacks") : LocalText("нікого не чіпати", "Ignore enemies"));
             }
         }
 

@@ -36,7 +36,8 @@ namespace DecorativePet.Tests
         {
             using (Session session = new Session("Ukrainian"))
             {
-                string output = session.Type("pet spawn Wolf Rex", "look");
+                Assert.Contains("Fish\n[E] Pick up\nРежим: нікого не чіпати", session.Type("pet spawn Fish Nemo", "look"));
+                string output = session.Type("pet remove", "pet spawn Wolf Rex", "look");
                 Assert.Contains("Rex\n( Hungry )\nРежим: нікого не чіпати", output);
                 Assert.EndsWith("[screen] Їжа: ---------- 0%   Режим: Атака\n", output);
             }
