@@ -20,6 +20,9 @@ namespace DecorativePet.Tests
                 Assert.DoesNotContain("pet spawn", output);
                 Assert.Equal("Player", Session.Zdo(Session.All<Character>("Boar").Single(), "owner"));
                 Assert.Contains("[Normal] Player: /hello", session.Type("/hello"));
+                Chat.instance.m_input.text = "hello there";
+                Chat.instance.InputText();
+                Assert.EndsWith("[Normal] Player: hello there\n", session.Output);
             }
         }
 
