@@ -11,12 +11,13 @@ namespace DecorativePet.Tests
         [Fact]
         public void StartWritesSettingsAndUsesEditedValueNextStart()
         {
-            string config;
+            string folder, config;
             using (Session session = new Session())
             {
+                folder = session.Folder;
                 Assert.Contains("Decorative Pet 1.5.0 loaded", session.Output);
                 Assert.DoesNotContain("Failed to initialize", session.Output);
-                config = Path.Combine(session.Folder, "BepInEx", "config", "ua.jallerix.decorativepet.cfg");
+                config = Path.Combine(folder, "BepInEx", "config", "ua.jallerix.decorativepet.cfg");
                 string text = File.ReadAllText(config);
                 foreach (string key in new[] { "DefaultPrefab = Wolf", "DefaultName = Рекс", "FollowDistance = 3", "TeleportDistance = 15" })
                     Assert.Contains(key, text);
@@ -24,7 +25,7 @@ namespace DecorativePet.Tests
             }
             Assert.False(Harmony.HasAnyPatches("ua.jallerix.decorativepet"));
             File.WriteAllText(config, File.ReadAllText(config).Replace("DefaultPrefab = Wolf", "DefaultPrefab = Boar"));
-            using (Session session = new Session(folder: Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(config)))))
+            using (Session session = new Session(folder: folder))
             {
                 Assert.Contains("Spawned Boar 'Рекс'", session.Type("pet spawn"));
                 Assert.Single(Session.All<Character>("Boar"));
