@@ -148,8 +148,12 @@ public sealed class Host
 
     private static object Call(GameObject target, string method, params object[] args)
     {
-        Component component = target.Components.FirstOrDefault(c => c.GetType().GetMethod(method) != null);
-        return component == null ? null : component.GetType().GetMethod(method).Invoke(component, args);
+        foreach (Component component in target.Components)
+        {
+            MethodInfo found = component.GetType().GetMethod(method);
+            if (found != null) return found.Invoke(component, args);
+        }
+        return null;
     }
 
     private static void Send(object plugin, string message)
