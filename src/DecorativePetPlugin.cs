@@ -136,7 +136,7 @@ namespace DecorativePet
             string food = FoodText(tameable);
             if (food.IndexOf(" 0%", StringComparison.Ordinal) >= 0) return "---------- 0%";
             if (food.IndexOf("100%", StringComparison.Ordinal) >= 0) return "########## 100%";
-            return "----------";
+            return food.Length == 0 ? "----------" : food.Substring(food.IndexOf(' ') + 1).Replace('█', '#').Replace('░', '-');
         }
 
         private static bool InvokeStaticCompatible(Type type, string name, params object[] args)
@@ -597,7 +597,7 @@ namespace DecorativePet
             if (pet.MonsterAI != null)
             {
                 pet.AttackContainer = GetMember(pet.MonsterAI, "m_attacks");
-                pet.AttackList = pet.AttackContainer as IList;
+                pet.AttackList = pet.AttackContainer is Array ? null : pet.AttackContainer as IList;
                 if (pet.AttackList != null) pet.AttackEntries = pet.AttackList.Cast<object>().ToList();
                 pet.SecondaryAttack = GetMember(pet.MonsterAI, "m_secondaryAttack");
                 pet.AttackFlags = pet.MonsterAI.GetType().GetFields(AccessTools.all)
@@ -622,7 +622,7 @@ namespace DecorativePet
                 if (pet.Follow)
                 {
                     object owner = pet.OwnerPlayer;
-                    if (owner == null) { owner = FindPlayerByName(pet.Owner); pet.OwnerPlayer = owner; ApplyNativeFollow(pet, true); }
+                    if (owner == null || IsDestroyed(owner)) { owner = FindPlayerByName(pet.Owner); pet.OwnerPlayer = owner; ApplyNativeFollow(pet, true); }
                     if (owner != null) TeleportIfTooFar(pet, owner);
                 }
             }
@@ -717,7 +717,7 @@ namespace DecorativePet
             object target = null;
             if (follow)
             {
-                if (pet.OwnerPlayer == null) pet.OwnerPlayer = FindPlayerByName(pet.Owner);
+                if (pet.OwnerPlayer == null || IsDestroyed(pet.OwnerPlayer)) pet.OwnerPlayer = FindPlayerByName(pet.Owner);
                 target = GetMember(pet.OwnerPlayer, "gameObject");
             }
             InvokeCompatible(pet.MonsterAI, "SetFollowTarget", target);
@@ -984,6 +984,13 @@ namespace DecorativePet
         {
             if (zdo == null) return;
             InvokeCompatible(zdo, "Set", key, value ?? "");
+        }
+
+        private static bool IsDestroyed(object engineObject)
+        {
+            Type objectType = FindType("UnityEngine.Object");
+            MethodInfo exists = objectType?.GetMethod("op_Implicit", new[] { objectType });
+            return exists != null && objectType.IsInstanceOfType(engineObject) && Equals(exists.Invoke(null, new[] { engineObject }), false);
         }
 
         private static object GetLocalPlayer()

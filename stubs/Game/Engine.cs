@@ -1,5 +1,6 @@
 // Plain stand-in for the game engine (UnityEngine), written from the plugin's calls: objects in a
-// list of live ones, positions, and a screen that prints what a frame shows. No rendering, no physics.
+// list of live ones (a destroyed one reads as false), positions, and a screen that prints what a
+// frame shows. No rendering, no physics.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -9,6 +10,8 @@ namespace UnityEngine
 {
     public class Object
     {
+        private bool _destroyed;
+
         public static Object Instantiate(Object original, Vector3 position, Quaternion rotation)
         {
             GameObject prefab = (GameObject)original;
@@ -22,7 +25,14 @@ namespace UnityEngine
 
         public static void Destroy(Object original)
         {
+            original._destroyed = true;
             GameObject.Live.Remove((GameObject)original);
+        }
+
+        public static implicit operator bool(Object exists)
+        {
+            Component component = exists as Component;
+            return exists != null && !exists._destroyed && (component == null || component.gameObject);
         }
     }
 

@@ -108,6 +108,14 @@ namespace DecorativePet.Tests
                 session.Type("pet stay", "walk 30 0", "wait 0.6");
                 Assert.Equal(new Vector3(31.5f, 0f, 0f), wolf.transform.position);
                 Assert.Null(wolf.gameObject.GetComponent<MonsterAI>().m_follow);
+                session.Type("pet follow");
+                GameObject body = (GameObject)UnityEngine.Object.Instantiate(new GameObject("Player", typeof(Player)), new Vector3(-30f, 0f, 0f), Quaternion.identity);
+                UnityEngine.Object.Destroy(Player.m_localPlayer.gameObject);
+                Player.m_localPlayer = body.GetComponent<Player>();
+                Player.m_localPlayer.m_playerName = "Player";
+                session.Type("wait 0.6");
+                Assert.Equal(new Vector3(-28.5f, 0f, 0f), wolf.transform.position);
+                Assert.Same(body, wolf.gameObject.GetComponent<MonsterAI>().m_follow);
             }
         }
 
