@@ -795,9 +795,9 @@ namespace DecorativePet
 
         private static string LocalText(string ukrainian, string english)
         {
-            object msgr = GetStaticMember(FindType("Localization"), "instance");
-            string language = Convert.ToString(GetMember(msgr, "m_language"), CultureInfo.InvariantCulture);
-            if (string.IsNullOrWhiteSpace(language)) language = Convert.ToString(InvokeCompatible(msgr, "GetSelectedLanguage"), CultureInfo.InvariantCulture);
+            object localization = GetStaticMember(FindType("Localization"), "instance");
+            string language = Convert.ToString(GetMember(localization, "m_language"), CultureInfo.InvariantCulture);
+            if (string.IsNullOrWhiteSpace(language)) language = Convert.ToString(InvokeCompatible(localization, "GetSelectedLanguage"), CultureInfo.InvariantCulture);
             return (language ?? "").IndexOf("Ukrain", StringComparison.OrdinalIgnoreCase) >= 0 ? ukrainian : english;
         }
 
