@@ -1233,7 +1233,6 @@ namespace DecorativePet
                 if (!IsPetZdo(zdo) || (__result ?? "").IndexOf("режим:", StringComparison.OrdinalIgnoreCase) >= 0 || (__result ?? "").IndexOf("mode:", StringComparison.OrdinalIgnoreCase) >= 0) return;
                 _instance?.SetHoveredPet(__instance, zdo);
                 bool ignore = GetZdoString(zdo, IgnoreEnemiesKey) == "1";
-                object tameable = GetComponent(GetMember(__instance, "gameObject"), FindType("Tameable"));
                 __result = (__result ?? GetZdoString(zdo, NameKey)) + "\n"
                     + LocalText("Режим: ", "Mode: ")
                     + (ignore ? LocalText("дозволити атаки", "Allow attacks") : LocalText("нікого не чіпати", "Ignore enemies"));
